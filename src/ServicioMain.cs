@@ -15,6 +15,7 @@ namespace MelsaRio
 		[STAThread]
 		static void Main(String[] args)
 		{
+			log4net.Config.XmlConfigurator.Configure();
 			Logger.Info("Main[INI] iniciando la aplicación");
 			try 
 			{

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net.Mime;
+using System.Text;
+
+namespace MelsaRio.HttpServer
+{
+    /// <summary>
+    /// One request read from the connection: the request line, the headers, and the body by
+    /// its Content-Length.
+    /// </summary>
+    public class HttpListenerRequest
+    {
+        private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
+
+        public string HttpMethod { get; private set; }
+        public NameValueCollection Headers { get; private set; }
+        public Stream InputStream { get; private set; }
+
+        public string ContentType
+        {
+            get { return Headers["Content-Type"]; }
+        }
+
+        public bool HasEntityBody
+        {
+            get { return InputStream.Length > 0; }
+        }
+
+        /// <summary>
+        /// The charset of Content-Type, else UTF-8.
+        /// </summary>
+        public Encoding ContentEncoding
+        {
+            get
+            {
+                var charSet = ContentType == null ? null : new ContentType(ContentType).CharSet;
+                return string.IsNullOrEmpty(charSet) ? Encoding.UTF8 : Encoding.GetEncoding(charSet);
+            }
+        }
+
+        public HttpListenerRequest(Stream stream)
+        {
+            Headers = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+            var lineas = LeerEncabezado(stream).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            HttpMethod = lineas[0].Split(' ')[0];
+            for (int i = 1; i < lineas.Length; i++)
+            {
+                var poss = lineas[i].IndexOf(':');
+                if (poss > 0)
+                {
+                    Headers.Add(lineas[i].Substring(0, poss).Trim(), lineas[i].Substring(poss + 1).Trim());
+                }
+            }
+            if ("100-continue".Equals(Headers["Expect"], StringComparison.OrdinalIgnoreCase))
+            {
+                var continuar = Latin1.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
+                stream.Write(continuar, 0, continuar.Length);
+            }
+            var body = new byte[Headers["Content-Length"] == null ? 0 : long.Parse(Headers["Content-Length"])];
+            for (int leidos = 0, n; leidos < body.Length; leidos += n)
+            {
+                n = stream.Read(body, leidos, body.Length - leidos);
+                if (n == 0)
+                {
+                    throw new EndOfStreamException("La conexión se cerró antes del fin del body");
+                }
+            }
+            InputStream = new MemoryStream(body);
+        }
+
+        /// <summary>
+        /// Reads byte by byte up to the blank line, so that nothing of the body is taken.
+        /// </summary>
+        private static string LeerEncabezado(Stream stream)
+        {
+            var encabezado = new MemoryStream();
+            int b;
+            while ((b = stream.ReadByte()) >= 0)
+            {
+                encabezado.WriteByte((byte)b);
+                var n = encabezado.Length;
+                if (n >= 4 && encabezado.GetBuffer()[n - 4] == '\r' && encabezado.GetBuffer()[n - 3] == '\n'
+                    && encabezado.GetBuffer()[n - 2] == '\r' && encabezado.GetBuffer()[n - 1] == '\n')
+                {
+                    break;
+                }
+            }
+            return Latin1.GetString(encabezado.ToArray());
+        }
+    }
+}

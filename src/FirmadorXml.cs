@@ -159,7 +159,8 @@ namespace MelsaRio
 
                 // 5) agregar la firma al nodo
                 XmlElement xmlDigitalSignature = signedXml.GetXml();
-                // Appending after ComputeSignature keeps the new Signature out of its own digest.
+                // The Reference's enveloped-signature transform keeps the new Signature out of its
+                // own digest, so a later validation does not see it.
                 nodo.AppendChild(xmlDigitalSignature);
                 Logger.DebugFormat("FirmarNodo[FIN] después de agregar la firma={0}", xmlDigitalSignature);
             }catch (CryptographicException cex) {
@@ -252,6 +253,9 @@ namespace MelsaRio
                 // An empty RefId gives Uri "", which signs the whole document. For example, RefId
                 // "DatosEmision" gives "#DatosEmision", which signs only the element with that Id.
                 reference.Uri = string.IsNullOrWhiteSpace(parametros.RefId) ? "" : "#" + parametros.RefId;
+                // The enveloped-signature transform leaves the Signature out of its own digest,
+                // for it is appended inside the content it signs.
+                reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                 Logger.DebugFormat("FirmarXml: después de crear el reference={0}", reference);
 
                 // 2) keyInfo contiene los datos numericos de la firma
@@ -308,6 +312,7 @@ namespace MelsaRio
                 // 1)b  reference son los datos que contendran la firma digital
                 Reference reference = new Reference();
                 reference.Uri = string.IsNullOrWhiteSpace(parametros.RefId) ? "" : "#" + parametros.RefId;
+                reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                 Logger.DebugFormat("FirmarXml: después de crear el reference={0}", reference);
 
                 // 2) keyInfo contiene los datos numericos de la firma

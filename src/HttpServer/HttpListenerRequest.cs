@@ -12,7 +12,7 @@ namespace MelsaRio.HttpServer
     /// </summary>
     public class HttpListenerRequest
     {
-        private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
+        internal static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
 
         public string HttpMethod { get; private set; }
         public NameValueCollection Headers { get; private set; }
@@ -76,16 +76,12 @@ namespace MelsaRio.HttpServer
         private static string LeerEncabezado(Stream stream)
         {
             var encabezado = new MemoryStream();
-            int b;
-            while ((b = stream.ReadByte()) >= 0)
+            // The last four bytes read; "\r\n\r\n" ends the header.
+            int b, ultimos = 0;
+            while (ultimos != 0x0D0A0D0A && (b = stream.ReadByte()) >= 0)
             {
                 encabezado.WriteByte((byte)b);
-                var n = encabezado.Length;
-                if (n >= 4 && encabezado.GetBuffer()[n - 4] == '\r' && encabezado.GetBuffer()[n - 3] == '\n'
-                    && encabezado.GetBuffer()[n - 2] == '\r' && encabezado.GetBuffer()[n - 1] == '\n')
-                {
-                    break;
-                }
+                ultimos = (ultimos << 8) | b;
             }
             return Latin1.GetString(encabezado.ToArray());
         }

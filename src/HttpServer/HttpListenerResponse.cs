@@ -48,7 +48,7 @@ namespace MelsaRio.HttpServer
             }
             respuesta.Append("Content-Length: ").Append(body.Length).Append("\r\n");
             respuesta.Append(_headers).Append("Connection: close\r\n\r\n");
-            var encabezado = Encoding.GetEncoding("ISO-8859-1").GetBytes(respuesta.ToString());
+            var encabezado = HttpListenerRequest.Latin1.GetBytes(respuesta.ToString());
             _stream.Write(encabezado, 0, encabezado.Length);
             _stream.Write(body, 0, body.Length);
             _stream.Flush();

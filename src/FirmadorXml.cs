@@ -130,7 +130,7 @@ namespace MelsaRio
 
         /// <summary>
         /// Signs one element and appends the Signature as its last child. A CryptographicException
-        /// is logged here and not rethrown, so Firmar goes on with the next node.
+        /// is logged here and rethrown, so Firmar turns it into a LocalException for the caller.
         /// </summary>
         private static void FirmarNodo(XmlElement nodo, Parametros parametros, Reference reference, KeyInfo keyInfo, X509Certificate2 cert)
         {
@@ -165,6 +165,7 @@ namespace MelsaRio
                 Logger.DebugFormat("FirmarNodo[FIN] después de agregar la firma={0}", xmlDigitalSignature);
             }catch (CryptographicException cex) {
                 Logger.ErrorFormat("FirmarNodo[ERR] después de agregar la firma={0}", cex);
+                throw;
             }
 
         }

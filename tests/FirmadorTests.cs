@@ -76,6 +76,9 @@ namespace MelsaRio.Tests
 
             var error = Servicio("servicio=firmar|xml-raiz=NADA", DOCUMENTO, HttpStatusCode.BadRequest);
             Assert.Contains("NADA", error);
+
+            // A reference to an Id that is not in the document cannot be signed.
+            Servicio("servicio=firmar|ref-id=NADA", DOCUMENTO, HttpStatusCode.BadRequest);
         }
 
         [Fact]

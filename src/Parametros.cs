@@ -241,10 +241,12 @@ namespace MelsaRio
 			{
 				return Of();
 			}
-			var parm = new Parametros();
+			// The FIRMAR defaults are those of every service for the fields it reads, so a field
+			// the header leaves out keeps its default; the service stays PING until one is named.
+			var parm = Of();
+			parm.Servicio = ServicioParm.PING;
 			// Example: "servicio=firmar|compactar=false" yields FIRMAR with Compactar false and
-			// Unica false, because parsed values go through baseParm instead of the null-baseParm
-			// defaults.
+			// Unica at its default true.
 			var arrayLi = headerValue.Split('|');
 			foreach (var par in arrayLi)
 			{
@@ -326,7 +328,8 @@ namespace MelsaRio
 				// A null header gives FIRMAR defaults, not FIRMAR_ADU.
 				return Of();
 			}
-			var parm = new Parametros();
+			var parm = OfAdu();
+			parm.Servicio = ServicioParm.PING;
 			var arrayLi = headerValue.Split('|');
 			foreach (var par in arrayLi)
 			{

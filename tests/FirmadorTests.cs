@@ -145,7 +145,8 @@ namespace MelsaRio.Tests
             Assert.Equal(AccionParm.REEMPLAZAR, leidos.Accion);
             Assert.Equal("DTE", leidos.XmlRaiz);
             Assert.Equal("F2", leidos.RefId);
-            Assert.False(leidos.Compactar || leidos.Unica);
+            // Values that are not read keep the service's defaults.
+            Assert.True(leidos.Compactar && leidos.Unica);
 
             Assert.Equal(ServicioParm.PING, Parametros.Of("servicio=otro").Servicio);
             Assert.Equal(ServicioParm.PING, Parametros.Of("subject=CN=X").Servicio);

@@ -325,8 +325,7 @@ namespace MelsaRio
 		{
 			if (headerValue == null)
 			{
-				// A null header gives FIRMAR defaults, not FIRMAR_ADU.
-				return Of();
+				return OfAdu();
 			}
 			var parm = OfAdu();
 			parm.Servicio = ServicioParm.PING;

@@ -139,6 +139,7 @@ namespace MelsaRio.Tests
             var sinHeader = Parametros.Of((string)null);
             Assert.Equal(ServicioParm.FIRMAR, sinHeader.Servicio);
             Assert.True(sinHeader.Compactar && sinHeader.Unica);
+            Assert.Equal(ServicioParm.FIRMAR_ADU, Parametros.OfAdu((string)null).Servicio);
 
             var leidos = Parametros.Of(" Servicio = FIRMAR_ADU |accion=reemplazar|xml-raiz= DTE |compactar=no|unica=|ref-id=F1|ref-id=F2");
             Assert.Equal(ServicioParm.FIRMAR_ADU, leidos.Servicio);

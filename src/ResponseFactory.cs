@@ -57,8 +57,8 @@ namespace MelsaRio
 		{
 			try {
 				if (data != null) {
-					var buffer = System.Text.Encoding.UTF8.GetBytes(data);
-					response.ContentEncoding = System.Text.Encoding.UTF8;
+					var buffer = Encoding.UTF8.GetBytes(data);
+					response.ContentEncoding = Encoding.UTF8;
 					// The length is counted in UTF-8 bytes, not characters, so it matches what is
 					// written.
 					response.ContentLength64 = buffer.Length;
@@ -77,7 +77,7 @@ namespace MelsaRio
 			try {
 				// Checks the content type parses; an invalid value throws and is logged, and
 				// nothing is written.
-				response.ContentType = new ContentType(contentType + "").ToString();
+				response.ContentType = new ContentType(contentType).ToString();
 				if (data != null) {
 					response.ContentLength64 = data.Length;
 					response.ContentType = contentType;
@@ -86,7 +86,7 @@ namespace MelsaRio
 			}
 			catch (Exception e)
 			{
-				Logger.Error("WriteString[ERR] al escribir el response:", e);
+				Logger.Error("WriteBytes[ERR] al escribir el response:", e);
 			}
 		}
 		
@@ -96,47 +96,47 @@ namespace MelsaRio
 		/// </summary>
 		public static void OfError(HttpListenerResponse response, params string[] messages) 
 		{
-			response.StatusCode = 400;
+			response.StatusCode = (int)HttpStatusCode.BadRequest;
 			var json = toJson(HttpStatusCode.BadRequest, null, messages);
             WriteString(response, "application/json", json);
 		}
 
 		public static void OfFail(HttpListenerResponse response, params string[] messages)
 		{
-			response.StatusCode = 500;
+			response.StatusCode = (int)HttpStatusCode.InternalServerError;
 			var json = toJson(HttpStatusCode.InternalServerError, null, messages);
 			WriteString(response, "application/json", json);
 		}
 		
 		public static void OfSuccess(HttpListenerResponse response, params string[] messages)
 		{
-			response.StatusCode = 200;
+			response.StatusCode = (int)HttpStatusCode.OK;
 			var json = toJson(HttpStatusCode.OK, null, messages);
 			WriteString(response, "application/json", json);
 		}
 
 		public static void OfSuccess(HttpListenerResponse response, Object @object)
 		{
-			response.StatusCode = 200;
+			response.StatusCode = (int)HttpStatusCode.OK;
 			var json = toJson(HttpStatusCode.OK, @object);
 			WriteString(response, "application/json", json);
 		}
 
 		public static void OfBodyXml(HttpListenerResponse response, string xml)
 		{
-			response.StatusCode = 200;
+			response.StatusCode = (int)HttpStatusCode.OK;
 			WriteString(response, "application/xml", xml);
 		}
 
 		public static void OfBodyPdf(HttpListenerResponse response, byte[] data)
 		{
-			response.StatusCode = 200;
+			response.StatusCode = (int)HttpStatusCode.OK;
 			WriteBytes(response, "application/pdf", data);
 		}
 
 		public static void OfBodyHtml(HttpListenerResponse response, string html)
 		{
-			response.StatusCode = 200;
+			response.StatusCode = (int)HttpStatusCode.OK;
 			WriteString(response, "text/html", html);
 		}
 	}

@@ -1,9 +1,7 @@
 using log4net;
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using MelsaRio;
 using MelsaRio.Properties;
 
 namespace MelsaRio

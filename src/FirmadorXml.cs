@@ -1,20 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography;
-using System.Xml.Serialization;
 
 using log4net;
 
-using MelsaRio.Properties;
-
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Security.Cryptography.Pkcs;
 
 
 namespace MelsaRio

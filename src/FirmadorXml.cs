@@ -20,7 +20,7 @@ namespace MelsaRio
     {
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(X509Certificate2Converter);
+            return objectType == typeof(X509Certificate2);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
@@ -413,7 +413,7 @@ namespace MelsaRio
 
                         if (signedXml == null || !signedXml.CheckSignature())
                         {
-                            Logger.DebugFormat("ValidarFirmas[FIN] firmas no son válidas respecto al xml", new object[] { });
+                            Logger.Debug("ValidarFirmas[FIN] firmas no son válidas respecto al xml");
                             return false;
                         }
                     }

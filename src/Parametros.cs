@@ -82,11 +82,11 @@ namespace MelsaRio
 		/// their type defaults. With no baseParm, FIRMAR and FIRMAR_ADU default to Compactar=true
 		/// and Unica=true with empty strings.
 		/// </summary>
-		public static Parametros Of(ServicioParm metodo, Parametros baseParm = null)
+		public static Parametros Of(ServicioParm servicio, Parametros baseParm = null)
 		{
 			var e = new Parametros();
-			e.Servicio = metodo;
-			switch (metodo)
+			e.Servicio = servicio;
+			switch (servicio)
 			{
 				case ServicioParm.PING:
 					{
@@ -151,11 +151,11 @@ namespace MelsaRio
 		/// <summary>
 		/// Field for field the same as Of(ServicioParm, Parametros).
 		/// </summary>
-		public static Parametros OfAdu(ServicioParm metodo, Parametros baseParm = null)
+		public static Parametros OfAdu(ServicioParm servicio, Parametros baseParm = null)
 		{
 			var e = new Parametros();
-			e.Servicio = metodo;
-			switch (metodo)
+			e.Servicio = servicio;
+			switch (servicio)
 			{
 				case ServicioParm.PING:
 					{
@@ -246,19 +246,17 @@ namespace MelsaRio
 			parm.Servicio = ServicioParm.PING;
 			// Example: "servicio=firmar|compactar=false" yields FIRMAR with Compactar false and
 			// Unica at its default true.
-			var arrayLi = headerValue.Split('|');
-			foreach (var par in arrayLi)
+			foreach (var par in headerValue.Split('|'))
 			{
 				var attrs = new string[2];
-				var poss = par.IndexOf('=');
+				var posicion = par.IndexOf('=');
 				// Pairs without a key before '=' or with nothing after it are skipped, so "unica="
 				// leaves the field unchanged.
-				var valid = (poss > 0 && poss + 1 < par.Length);
-				if (valid)
+				if (posicion > 0 && posicion + 1 < par.Length)
 				{
 					// Keys are case-insensitive, and a key given twice keeps its last value.
-					attrs[0] = par.Substring(0, poss).Trim().ToLower();
-					attrs[1] = par.Substring(poss + 1).Trim();
+					attrs[0] = par.Substring(0, posicion).Trim().ToLower();
+					attrs[1] = par.Substring(posicion + 1).Trim();
 					switch (attrs[0])
 					{
 						case "servicio":
@@ -328,16 +326,14 @@ namespace MelsaRio
 			}
 			var parm = OfAdu();
 			parm.Servicio = ServicioParm.PING;
-			var arrayLi = headerValue.Split('|');
-			foreach (var par in arrayLi)
+			foreach (var par in headerValue.Split('|'))
 			{
 				var attrs = new string[2];
-				var poss = par.IndexOf('=');
-				var valid = (poss > 0 && poss + 1 < par.Length);
-				if (valid)
+				var posicion = par.IndexOf('=');
+				if (posicion > 0 && posicion + 1 < par.Length)
 				{
-					attrs[0] = par.Substring(0, poss).Trim().ToLower();
-					attrs[1] = par.Substring(poss + 1).Trim();
+					attrs[0] = par.Substring(0, posicion).Trim().ToLower();
+					attrs[1] = par.Substring(posicion + 1).Trim();
 					switch (attrs[0])
 					{
 						case "servicio":

@@ -47,10 +47,10 @@ namespace MelsaRio.HttpServer
             HttpMethod = lineas[0].Split(' ')[0];
             for (int i = 1; i < lineas.Length; i++)
             {
-                var poss = lineas[i].IndexOf(':');
-                if (poss > 0)
+                var posicion = lineas[i].IndexOf(':');
+                if (posicion > 0)
                 {
-                    Headers.Add(lineas[i].Substring(0, poss).Trim(), lineas[i].Substring(poss + 1).Trim());
+                    Headers.Add(lineas[i].Substring(0, posicion).Trim(), lineas[i].Substring(posicion + 1).Trim());
                 }
             }
             if ("100-continue".Equals(Headers["Expect"], StringComparison.OrdinalIgnoreCase))

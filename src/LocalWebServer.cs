@@ -29,8 +29,7 @@ namespace MelsaRio
 
 		public static void Main()
 		{
-			var e = new LocalWebServer();
-			e.Iniciar();
+			new LocalWebServer().Iniciar();
 		}
 
 		/// <summary>
@@ -71,13 +70,13 @@ namespace MelsaRio
 				_httpListener = new HttpListener(HTTP_PORT, OnRequestEvent, true, null);
 				this._httpListener.Start();
             }
-            catch (Exception e1)
+            catch (Exception e)
 			{
-				var msgError1 = String.Format("No fue posible iniciar el servidor https://localhost:{0}", HTTP_PORT);
-				Logger.Error("Iniciar[ERR] " + msgError1, e1);
+				var msgError = String.Format("No fue posible iniciar el servidor https://localhost:{0}", HTTP_PORT);
+				Logger.Error("Iniciar[ERR] " + msgError, e);
 				// The original exception is only logged; the caller sees a LocalException with the
 				// message.
-				throw new LocalException(msgError1);
+				throw new LocalException(msgError);
 			}
 			Logger.InfoFormat("Iniciar[FIN] port={0}", HTTP_PORT);
 		}
@@ -306,8 +305,7 @@ namespace MelsaRio
 		{
 			var parametrosValue = request.Headers[HEADER_PARAMETERS];
 			Logger.DebugFormat("ToParameters: parametros extraídos desde los Headers [{0}]", parametrosValue);
-			var parm = Parametros.Of(parametrosValue);
-			return parm;
+			return Parametros.Of(parametrosValue);
 		}
 
 		/// <summary>

@@ -19,7 +19,7 @@ namespace MelsaRio
         private static readonly ILog Logger = LogManager.GetLogger(typeof(AplicacionFEL));
         private DateTime _FechaHoraInicio;
 
-        private const int BALLON_TIP_MLS = 3 * 1000;
+        private const int BALLOON_TIP_MS = 3 * 1000;
 
 
         /// <summary>
@@ -76,20 +76,20 @@ namespace MelsaRio
             _FechaHoraInicio = DateTime.Now;
         }
 
-        private void ShowBallonTip(string text)
+        private void ShowBalloonTip(string text)
         {
             TrayIcon.BalloonTipText = text;
-            TrayIcon.ShowBalloonTip(BALLON_TIP_MLS);
+            TrayIcon.ShowBalloonTip(BALLOON_TIP_MS);
         }
 
         private void OnIniciar()
         {
-            ShowBallonTip("Servicio Iniciado");
+            ShowBalloonTip("Servicio Iniciado");
         }
 
         private void OnDetener()
         {
-            ShowBallonTip("Servicio Detenido");
+            ShowBalloonTip("Servicio Detenido");
         }
 
         void TrayIcon_DoubleClick(object sender, EventArgs e)

@@ -19,7 +19,7 @@ namespace MelsaRio
 			Logger.Info("Main[INI] iniciando la aplicación");
 			try 
 			{
-				bool createdNew = true;
+				bool createdNew;
 				// A named mutex owned by the first process makes a second launch detect it and
 				// exit; the using block keeps it held for as long as Application.Run lasts.
 				using (Mutex mutex = new Mutex(true, "zFEL", out createdNew))

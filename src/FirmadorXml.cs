@@ -136,7 +136,7 @@ namespace MelsaRio
                 // 1) asociar la clave privada
                 signedXml.SigningKey = cert.PrivateKey;
 
-                // 2) establecer la referencia para una firma enveloping
+                // 2) establecer la referencia para una firma enveloped
                 signedXml.AddReference(reference);
 
                 // 3) asociar la informacion de la clave publica
@@ -175,7 +175,7 @@ namespace MelsaRio
                 // 1) asociar la clave privada
                 signedXml.SigningKey = cert.PrivateKey;
 
-                // 2) establecer la referencia para una firma enveloping
+                // 2) establecer la referencia para una firma enveloped
                 signedXml.AddReference(reference);
 
                 // 3) asociar la informacion de la clave publica

@@ -397,7 +397,6 @@ namespace MelsaRio
             XmlElement nodoBase = xmlDoc.DocumentElement;
             XmlNodeList nodos = SignXmlUtils.GetNodos(nodoBase, parametros.XmlRaiz, true);
 
-            int cantidadFirmas = 0;
             foreach (XmlElement nodo in nodos)
             {
                 foreach (XmlElement nodoSignature in SignXmlUtils.GetNodosSignature(nodo))
@@ -406,9 +405,6 @@ namespace MelsaRio
                     // selected node are checked. Nested ones are skipped.
                     if (parametros.Recursivo || nodo.Equals(nodoSignature.ParentNode))
                     {
-                        // Counted but never read. The result depends only on the checks below.
-                        cantidadFirmas++;
-
                         SignedXml signedXml = SignXmlUtils.LoadSignedXml(nodoSignature);
 
                         if (signedXml == null || !signedXml.CheckSignature())
@@ -653,12 +649,12 @@ namespace MelsaRio
             {
                 return false;
             }
-            string subjectTemp = certificado.Subject;
-            if (string.IsNullOrWhiteSpace(subjectTemp))
+            string subjectCertificado = certificado.Subject;
+            if (string.IsNullOrWhiteSpace(subjectCertificado))
             {
                 return false;
             }
-            return subject.Equals(subjectTemp, StringComparison.OrdinalIgnoreCase);
+            return subject.Equals(subjectCertificado, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

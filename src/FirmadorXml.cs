@@ -123,49 +123,43 @@ namespace MelsaRio
 
         /// <summary>
         /// Signs one element and appends the Signature as its last child. A CryptographicException
-        /// is logged here and rethrown, so Firmar turns it into a LocalException for the caller.
+        /// reaches Firmar, which logs it and turns it into a LocalException for the caller.
         /// </summary>
         private static void FirmarNodo(XmlElement nodo, Parametros parametros, Reference reference, KeyInfo keyInfo, X509Certificate2 cert)
         {
             Logger.DebugFormat("FirmarNodo[INI] iniciando la firma del nodo={0}", nodo.Name);
-            try
-            {
-                // Built on the element itself, so an empty Reference Uri covers the whole document
-                // that owns this element.
-                SignedXml signedXml = new SignedXml(nodo);
-                // 1) asociar la clave privada
-                signedXml.SigningKey = cert.PrivateKey;
+            // Built on the element itself, so an empty Reference Uri covers the whole document
+            // that owns this element.
+            SignedXml signedXml = new SignedXml(nodo);
+            // 1) asociar la clave privada
+            signedXml.SigningKey = cert.PrivateKey;
 
-                // 2) establecer la referencia para una firma enveloped
-                signedXml.AddReference(reference);
+            // 2) establecer la referencia para una firma enveloped
+            signedXml.AddReference(reference);
 
-                // 3) asociar la informacion de la clave publica
-                signedXml.KeyInfo = keyInfo;
+            // 3) asociar la informacion de la clave publica
+            signedXml.KeyInfo = keyInfo;
 
-                // Uses RSA-SHA256 in place of the SignedXml default, so the certificate's private
-                // key must be an RSA key that can sign with SHA-256.
-                signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+            // Uses RSA-SHA256 in place of the SignedXml default, so the certificate's private
+            // key must be an RSA key that can sign with SHA-256.
+            signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
 
-                // 4) calcular la firma
-                signedXml.ComputeSignature();
-                Logger.DebugFormat("FirmarNodo: después de calcular la firma para el nodo={0}", nodo.Name);
+            // 4) calcular la firma
+            signedXml.ComputeSignature();
+            Logger.DebugFormat("FirmarNodo: después de calcular la firma para el nodo={0}", nodo.Name);
 
-                // 5) agregar la firma al nodo
-                XmlElement xmlDigitalSignature = signedXml.GetXml();
-                // The Reference's enveloped-signature transform keeps the new Signature out of its
-                // own digest, so a later validation does not see it.
-                nodo.AppendChild(xmlDigitalSignature);
-                Logger.DebugFormat("FirmarNodo[FIN] después de agregar la firma={0}", xmlDigitalSignature);
-            }catch (CryptographicException cex) {
-                Logger.ErrorFormat("FirmarNodo[ERR] después de agregar la firma={0}", cex);
-                throw;
-            }
+            // 5) agregar la firma al nodo
+            XmlElement xmlDigitalSignature = signedXml.GetXml();
+            // The Reference's enveloped-signature transform keeps the new Signature out of its
+            // own digest, so a later validation does not see it.
+            nodo.AppendChild(xmlDigitalSignature);
+            Logger.DebugFormat("FirmarNodo[FIN] después de agregar la firma={0}", xmlDigitalSignature);
 
         }
 
         /// <summary>
-        /// Same steps as FirmarNodo, but a CryptographicException is not caught here. It reaches
-        /// Firmar_adu, which turns it into a LocalException for the caller.
+        /// Same steps as FirmarNodo. A CryptographicException reaches Firmar_adu, which turns it
+        /// into a LocalException for the caller.
         /// </summary>
         private static void FirmarNodoAdu(XmlElement nodo, Parametros parametros, Reference reference, KeyInfo keyInfo, X509Certificate2 cert)
         {
